@@ -30,10 +30,10 @@ namespace DrasaVel
             {
                 var currentDirectory = Directory.GetCurrentDirectory() + "\\";
 
-                var someZipPath    = args[0];
+                var zipPath        = args[0];
                 var unzipToPath    = args[1];
                 var startExeArg    = args[2];
-                var dstVersionFile = args[3];
+                var versionText    = args[3];
 
 
                 var extractCount = 0;
@@ -41,7 +41,7 @@ namespace DrasaVel
 
                 // The using block closes the archive before the version file is written and the
                 // app restarts.
-                using (ZipFile zip = ZipFile.Read(someZipPath, options))
+                using (ZipFile zip = ZipFile.Read(zipPath, options))
                 {
                     extractCount = zip.Entries.Count;
                     // Every entry is checked before ExtractAll, so one escaping entry throws and
@@ -55,7 +55,7 @@ namespace DrasaVel
                 Console.WriteLine($"{nl}Extraction done with: {extractCount} files updated");
                 // The fourth argument is written as the file's text, in the working directory and
                 // not in unzipToPath.
-                File.WriteAllText(currentDirectory + "version.txt", dstVersionFile);
+                File.WriteAllText(currentDirectory + "version.txt", versionText);
                 Thread.Sleep(1000);
                 Process.Start(startExeArg);
                 Environment.Exit(0);
