@@ -50,9 +50,8 @@ namespace DrasaVel
                     zip.ExtractProgress += ExtractProgress;
                     zip.ExtractAll(unzipToPath, ExtractExistingFileAction.OverwriteSilently);
                 }
-                var nl = Environment.NewLine;
                 Thread.Sleep(1000);
-                Console.WriteLine($"{nl}Extraction done with: {extractCount} files updated");
+                Console.WriteLine($"{Environment.NewLine}Extraction done with: {extractCount} files updated");
                 // The fourth argument is written as the file's text, in the working directory and
                 // not in unzipToPath.
                 File.WriteAllText(currentDirectory + "version.txt", versionText);
